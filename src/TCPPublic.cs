@@ -31,7 +31,7 @@ namespace TcpPublicLibrary
 
         public TCPPublic()
         {
-
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
         protected void Dispose(bool disposing)
