@@ -306,15 +306,15 @@ namespace TcpPublicLibrary
             try
             {
                 // Each read is capped at 100 KB and at the bytes still expected. For example, size
-                // 250000 is read as 102400, 102400 and 45200 bytes. Once size reaches 0, length
-                // becomes 0, so Receive returns 0 and the loop ends without reading into the next
-                // message.
+                // 250000 is read as 102400, 102400 and 45200 bytes. Once size reaches 0 the loop
+                // ends before calling Receive again, so nothing of the next message is read; a
+                // zero-length Receive would wait for data instead of returning 0.
                 if (size > (uint)MAX_FILE_LEN)
                     length = MAX_FILE_LEN;
                 else
                     length = (int)size;
                 this.tcpClient.ReceiveTimeout = receiveTime1 * 1000;
-                while ((nReceived = this.tcpClient.Receive(recvB, length, SocketFlags.None)) != 0)
+                while (size > 0 && (nReceived = this.tcpClient.Receive(recvB, length, SocketFlags.None)) != 0)
                 {
                     if (size <= 0)
                         break;

@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TcpPublicLibrary.Tests
@@ -90,6 +92,30 @@ namespace TcpPublicLibrary.Tests
 
             peer.Close();
             Assert.Equal(-1, client.ReceiveError(ref message));
+        }
+
+        [Fact]
+        public void ReceiveFile_ReturnsOnceWholeFileArrived_FailsOnEarlyClose()
+        {
+            TCPPublic client = new TCPPublic();
+            Socket peer = Connect(client);
+            byte[] file = new byte[250000];
+            new Random(1).NextBytes(file);
+            Task send = Task.Run(() => peer.Send(file));
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(0, client.ReceiveFile("received.bin", (ulong)file.Length));
+            Assert.True(watch.Elapsed.TotalSeconds < Timeout);
+            send.Wait();
+            Assert.Equal(file, File.ReadAllBytes("received.bin"));
+
+            Send(peer, "000004next");
+            string message = null;
+            Assert.Equal(0, client.ReceiveError(ref message));
+            Assert.Equal("next", message);
+
+            peer.Send(file, 1000, SocketFlags.None);
+            peer.Close();
+            Assert.Equal(-1, client.ReceiveFile("received.bin", (ulong)file.Length));
         }
 
         [Fact]
