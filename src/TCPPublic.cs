@@ -120,6 +120,9 @@ namespace TcpPublicLibrary
                     byte[] recvHeadB = new byte[recvHead];
                     this.tcpClient.ReceiveTimeout = this.receiveTime1 * 1000;//时间timeOut单位为秒,ReceiveTimeout单位为毫秒
                     iRetV = this.tcpClient.Receive(recvHeadB, recvHead, flag);
+                    //Receive返回0表示对端已关闭连接
+                    if (iRetV == 0)
+                        throw new Exception("对端已关闭连接");
                     recvHead -= iRetV;
                     for (int i = 0; i < iRetV; i++)
                     {
@@ -142,7 +145,7 @@ namespace TcpPublicLibrary
                         recvStr = Encoding.GetEncoding("GBK").GetString(arRecvHeadB, 0, iRetV2);
                         break;
                     case 5:
-                        recvStr = Encoding.GetEncoding("ZHS16GBK").GetString(arRecvHeadB, 0, iRetV2);
+                        recvStr = Encoding.GetEncoding("GBK").GetString(arRecvHeadB, 0, iRetV2);
                         break;
                     case 6:
                         recvStr = Encoding.Default.GetString(arRecvHeadB, 0, iRetV2);
@@ -180,8 +183,9 @@ namespace TcpPublicLibrary
             {
                 //打开pecp.xml本地配置文件获取IP地址和port端口
                 streamReader = new StreamReader("pecp.xml", System.Text.Encoding.GetEncoding("GBK"));
-                iParam = streamReader.ReadLine().Split('|');
+                string line = streamReader.ReadLine();
                 streamReader.Close();
+                iParam = line.Split('|');
 
                 ipaddress1 = iParam[0];
                 iPort1 = Convert.ToInt32(iParam[1]);
@@ -191,6 +195,8 @@ namespace TcpPublicLibrary
                 IPEndPoint iep = new IPEndPoint(ip, iPort1);//创建远程IP地址和端口格式
 
                 //Connects to remote host 
+                if (this.tcpClient != null)
+                    this.tcpClient.Close();
                 this.tcpClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 this.tcpClient.Connect((EndPoint)iep);
 
@@ -274,6 +280,8 @@ namespace TcpPublicLibrary
                         recvStr = recvStr.Substring(head[i]);
                     }//end of for (int i=0;i<head.Length;i++)
                 }//end of if(tcpClient!=null)
+                else
+                    throw new Exception("通讯套接字错误");
 
                 return recvHead;
             }
@@ -381,12 +389,12 @@ namespace TcpPublicLibrary
                     for (iRecordCount = 0; iRecordCount < recordCount; iRecordCount++)		//recordCount多少个数组成
                     {	//=====获得数组的 头==========
                         if (this.FixedReceive(out recvStr, 6, SocketFlags.None) == -1)
-                            throw new Exception();
+                            throw new Exception(m_errorMessage);
                         iBodyLen = Convert.ToInt32(recvStr);
 
                         //本次数据的长度：==============================
                         if (this.FixedReceive(out recvStr, iBodyLen, SocketFlags.None) == -1)
-                            throw new Exception();
+                            throw new Exception(m_errorMessage);
                         array[iRecordCount] = recvStr;
                     }//end of for iRecordCount
                     return 0;
@@ -417,12 +425,12 @@ namespace TcpPublicLibrary
 
                     //=====获得数组的 头==========
                     if (this.FixedReceive(out recvStr, 6, SocketFlags.None) == -1)
-                        throw new Exception();
+                        throw new Exception(m_errorMessage);
                     iBodyLen = Convert.ToInt32(recvStr);
 
                     //本次数据的长度：==============================
                     if (this.FixedReceive(out recvStr, iBodyLen, SocketFlags.None) == -1)
-                        throw new Exception();
+                        throw new Exception(m_errorMessage);
                     buf = recvStr;
                     return 0;
                 }//end of if(tcpClient!=null)
