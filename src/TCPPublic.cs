@@ -11,7 +11,7 @@ namespace TcpPublicLibrary
     public class TCPPublic
     {
         private Socket tcpClient;
-        private int receiveTime1 = 40;//接收超时时间
+        private int receiveTime = 40;//接收超时时间
         private string m_errorMessage;
         public string errorMessage
         {
@@ -61,7 +61,7 @@ namespace TcpPublicLibrary
             {
                 //================================
                 //底层接收超时timeOut
-                this.tcpClient.ReceiveTimeout = this.receiveTime1 * 1000;//时间timeOut单位为秒,ReceiveTimeout单位为毫秒
+                this.tcpClient.ReceiveTimeout = this.receiveTime * 1000;//时间timeOut单位为秒,ReceiveTimeout单位为毫秒
                 int iLoopCount = 0;
                 while (recvHead > 0)//recvHead每次递减
                 {
@@ -118,7 +118,7 @@ namespace TcpPublicLibrary
                 while (recvHead > 0)//recvHead每次递减
                 {
                     byte[] recvHeadB = new byte[recvHead];
-                    this.tcpClient.ReceiveTimeout = this.receiveTime1 * 1000;//时间timeOut单位为秒,ReceiveTimeout单位为毫秒
+                    this.tcpClient.ReceiveTimeout = this.receiveTime * 1000;//时间timeOut单位为秒,ReceiveTimeout单位为毫秒
                     iRetV = this.tcpClient.Receive(recvHeadB, recvHead, flag);
                     //Receive返回0表示对端已关闭连接
                     if (iRetV == 0)
@@ -177,7 +177,7 @@ namespace TcpPublicLibrary
         {
             StreamReader streamReader;
             String[] iParam;
-            string ipaddress1; int iPort1;
+            string ipAddress; int iPort;
             IPAddress ip;
             try
             {
@@ -187,12 +187,12 @@ namespace TcpPublicLibrary
                 streamReader.Close();
                 iParam = line.Split('|');
 
-                ipaddress1 = iParam[0];
-                iPort1 = Convert.ToInt32(iParam[1]);
+                ipAddress = iParam[0];
+                iPort = Convert.ToInt32(iParam[1]);
                 //接受数据时间timeOut
-                this.receiveTime1 = Convert.ToInt32(iParam[2]);
-                ip = IPAddress.Parse(ipaddress1);
-                IPEndPoint iep = new IPEndPoint(ip, iPort1);//创建远程IP地址和端口格式
+                this.receiveTime = Convert.ToInt32(iParam[2]);
+                ip = IPAddress.Parse(ipAddress);
+                IPEndPoint iep = new IPEndPoint(ip, iPort);//创建远程IP地址和端口格式
 
                 //Connects to remote host 
                 if (this.tcpClient != null)
@@ -321,7 +321,7 @@ namespace TcpPublicLibrary
                     length = MAX_FILE_LEN;
                 else
                     length = (int)size;
-                this.tcpClient.ReceiveTimeout = receiveTime1 * 1000;
+                this.tcpClient.ReceiveTimeout = receiveTime * 1000;
                 while (size > 0 && (nReceived = this.tcpClient.Receive(recvB, length, SocketFlags.None)) != 0)
                 {
                     if (size <= 0)
