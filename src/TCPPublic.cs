@@ -198,7 +198,7 @@ namespace TcpPublicLibrary
                 if (this.tcpClient != null)
                     this.tcpClient.Close();
                 this.tcpClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                this.tcpClient.Connect((EndPoint)iep);
+                this.tcpClient.Connect(iep);
 
                 return 0;
             }
@@ -220,8 +220,7 @@ namespace TcpPublicLibrary
             {
                 byte[] sendB = Encoding.Default.GetBytes(buf);//将buf写入缓冲区
 
-                int iRetV = this.tcpClient.Send(sendB, sendB.Length, SocketFlags.None);
-                return iRetV;
+                return this.tcpClient.Send(sendB, sendB.Length, SocketFlags.None);
             }
             catch (Exception ex)
             {
@@ -235,8 +234,7 @@ namespace TcpPublicLibrary
 
             try
             {
-                int iRetV = this.tcpClient.Send(bufB, bufB.Length, SocketFlags.None);
-                return iRetV;
+                return this.tcpClient.Send(bufB, bufB.Length, SocketFlags.None);
             }
             catch (Exception ex)
             {
@@ -256,7 +254,7 @@ namespace TcpPublicLibrary
 
             try
             {
-                string recvStr = null; ;
+                string recvStr = null;
                 int recvHead = 0;
 
                 for (int i = 0; i < head.Length; i++)
@@ -359,8 +357,7 @@ namespace TcpPublicLibrary
         {
             try
             {
-                string sendFileName = buf;
-                this.tcpClient.SendFile(sendFileName);
+                this.tcpClient.SendFile(buf);
                 return 0;
             }
             catch (Exception ex)
