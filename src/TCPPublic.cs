@@ -274,7 +274,7 @@ namespace TcpPublicLibrary
                     {
                         // Fields are cut by character count from the decoded string, so widths
                         // match byte counts only for single-byte text.
-                        array[i] = Gereral.CutStr(recvStr, head[i]);
+                        array[i] = General.CutStr(recvStr, head[i]);
                         recvStr = recvStr.Substring(head[i]);
                     }//end of for (int i=0;i<head.Length;i++)
                 }//end of if(tcpClient!=null)

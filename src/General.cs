@@ -3,7 +3,7 @@ using System;
 namespace GeneralLibrary
 {
 
-    public class Gereral
+    public class General
     {
         /// <summary>
         /// 截取字符串，返回str的前length个字符
